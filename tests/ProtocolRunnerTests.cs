@@ -47,6 +47,16 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Tests
     }
 
     [Fact]
+    public void PlateMoveUsesTheProductAccelerationAndTheSettleDelay()
+    {
+      Session session = Session(new ProtocolStep(StepType.Absorbance));
+      session.Protocol.UseSettleDelay = true;
+      session.PlateLayout.DefaultPlateTemplate.SettleDelayMilliseconds = 50;
+      session.PlateLayout.DefaultPlateTemplate.PlateAccelerations[0] = 800;
+      Assert.Contains(Run(session), command => command.Contains("acceleration=800 settle=50ms"));
+    }
+
+    [Fact]
     public void DispenseToADispenserThatIsNotInstalledCannotRun()
     {
       Assert.False(_runner.InitializeExecution(Session(new DispenseStep(2)), false));
