@@ -303,44 +303,44 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.ExecutionEngine
     {
       bool result = false;
 
-      IProtocolStep kineticLoopStep = null;
-      IProtocolStep loopStep = null;
-      IList<IProtocolStep> DispenseSteps = null;
       IProtocolStep wellLoopStep = null;
+      IProtocolStep kineticLoopStep = null;
+      IList<IProtocolStep> dispenseSteps = null;
+      IProtocolStep measurementStep = null;
 
       if (IsWellLoopHandledByInstrument(node))
       {
         // The well loop node's own step is passed on as the well loop argument of
         // CreateExecutableLoopStep.
-        kineticLoopStep = node.Step;
+        wellLoopStep = node.Step;
         if (node.Children[0].Step.Type.IsMeasurementStepType())
         {
-          wellLoopStep = node.Children[0].Step;
+          measurementStep = node.Children[0].Step;
         }
         else if (node.Children[0].Step.Type == StepType.Kinetic)
         {
-          loopStep = node.Children[0].Step;
+          kineticLoopStep = node.Children[0].Step;
           ExecutableProtocolTreeNode kineticStepNode = node.Children[0];
           // This mirrors the shape check above, so a single child here is the measurement step.
           if (kineticStepNode.Children.Count == 1)
           {
             //simple kinetic loop with 1 measurement step
-            wellLoopStep = kineticStepNode.Children[0].Step;
+            measurementStep = kineticStepNode.Children[0].Step;
           }
           else
           {
             //more complex kinetic loop than single measurement step
-            DispenseSteps = new List<IProtocolStep>();
+            dispenseSteps = new List<IProtocolStep>();
             foreach (ExecutableProtocolTreeNode childStep in kineticStepNode.Children)
             {
               if (childStep.Step.Type.IsMeasurementStepType())
               {
                 // The acceptance check allows only one measurement, so this is assigned once.
-                wellLoopStep = childStep.Step;
+                measurementStep = childStep.Step;
               }
               else if (childStep.Step.Type == StepType.Dispense)
               {
-                DispenseSteps.Add(childStep.Step);
+                dispenseSteps.Add(childStep.Step);
               }
               else
               {
@@ -353,20 +353,20 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.ExecutionEngine
         else if (node.Children.Count == 2)
         {
           //Only a single dispense and measurement step child of the well loop, but not within kinetic loop
-          if (DispenseSteps == null)
+          if (dispenseSteps == null)
           {
-            DispenseSteps = new List<IProtocolStep>();
+            dispenseSteps = new List<IProtocolStep>();
           }
 
           // Child 0 is the dispense and child 1 the measurement, as required by the acceptance
           // check.
-          DispenseSteps.Add(node.Children[0].Step);
-          wellLoopStep = node.Children[1].Step;
+          dispenseSteps.Add(node.Children[0].Step);
+          measurementStep = node.Children[1].Step;
 
         }
 
         //Call the super class to create the Instrument Well Loop
-        result = CreateExecutableLoopStep(wellLoopStep, loopStep, DispenseSteps, kineticLoopStep);
+        result = CreateExecutableLoopStep(measurementStep, kineticLoopStep, dispenseSteps, wellLoopStep);
       }
 
       return result;
